@@ -15,6 +15,7 @@ namespace DallaZa
 
         private UdpClient _udpSocket;
         public static int IOT_CAST_PORT = 2689;
+        public static IPAddress IOT_CAST_ADDRESS = IPAddress.Broadcast;
 
         public static int PROTOCOL_VERSION = 0x0001;
 
@@ -46,23 +47,35 @@ namespace DallaZa
             _udpSocket.Dispose();
         }
 
-        public async void sendPingPackages()
+        public void sendPingPackages()
         {
-            IPEndPoint endpoint = new IPEndPoint(IPAddress.Broadcast, IOT_CAST_PORT);
+            IPEndPoint endpoint = new IPEndPoint(IOT_CAST_ADDRESS, IOT_CAST_PORT);
 
             var pack = packagesByte(Encoding.UTF8.GetBytes("iotcast"));
 
-            await _udpSocket.SendAsync(pack, pack.Length, endpoint);
+            _udpSocket.Send(pack, pack.Length, endpoint);
         }
 
         public void startListening()
         {
-            // Blocks on Receive forever on a foreground thread, which keeps the process alive
-            // while the socket is open.
+            // Blocks on Receive on a foreground thread, which keeps the process alive while the
+            // socket is open; once unBind() has closed it, the loop ends.
             while (true)
             {
                 IPEndPoint endpoint = new IPEndPoint(IPAddress.Any, 0);
-                var rcv = _udpSocket.Receive(ref endpoint);
+                byte[] rcv;
+                try
+                {
+                    rcv = _udpSocket.Receive(ref endpoint);
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.Interrupted)
+                {
+                    return;
+                }
 
                 var getMsg = unpackageByte(rcv);
                 if (getMsg == null)
