@@ -90,7 +90,7 @@ namespace DallaZa
 
                     //客户端返回的ip地址会自带一个回车换行，需要去掉
                     if (DeviceFound != null)
-                        DeviceFound.Invoke(endpoint.Address.ToString(), deviceIps.Length > 0 ? deviceIps.Substring(0, deviceIps.Length - 1) : deviceIps);
+                        DeviceFound.Invoke(endpoint.Address.ToString(), deviceIps.TrimEnd('\r', '\n'));
                 }
             }
         }

@@ -16,17 +16,19 @@ namespace DallaZa
         /// </summary>
         public static string XToEnd(string s,string x)
         {
-            // Returns the text after the first occurrence of x.
+            // Returns the text after the first occurrence of x, or "" when x is missing.
             var index = s.IndexOf(x);
+            if (index < 0)
+                return "";
 
             return s.Substring(index + x.Length);
         }
 
         public static string PadEnd(string s, string mark)
         {
-            // Returns the last non-empty piece.
+            // Returns the last non-empty piece, or "" when there is none.
             var ms = Split(s, mark);
-            return ms[ms.Length - 1];
+            return ms.Length > 0 ? ms[ms.Length - 1] : "";
         }
     }
 }
