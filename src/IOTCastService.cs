@@ -86,11 +86,11 @@ namespace DallaZa
                 // Replies carry "ing:" followed by the device name; other payloads are ignored.
                 if (msg.StartsWith("ing:"))
                 {
-                    string deviceIps = msg.Substring(4);
+                    string deviceName = msg.Substring(4);
 
-                    //客户端返回的ip地址会自带一个回车换行，需要去掉
+                    //客户端返回的设备名会自带一个回车换行，需要去掉
                     if (DeviceFound != null)
-                        DeviceFound.Invoke(endpoint.Address.ToString(), deviceIps.TrimEnd('\r', '\n'));
+                        DeviceFound.Invoke(endpoint.Address.ToString(), deviceName.TrimEnd('\r', '\n'));
                 }
             }
         }
